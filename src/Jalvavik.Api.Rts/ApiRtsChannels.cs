@@ -1,0 +1,7 @@
+namespace Jalvavik.Api.Rts
+{
+    public class ApiRtsChannels
+    {
+        public const string Errors = "errors";
+    }
+}
