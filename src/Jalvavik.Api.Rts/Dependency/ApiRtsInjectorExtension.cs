@@ -30,10 +30,10 @@ namespace Jalvavik.Api.Rts.Dependency
             return services;
         }
 
-        public static IEndpointRouteBuilder UseApiRts<TClientConnectionInfo>(this IEndpointRouteBuilder app, string endpontRoute)
+        public static IEndpointRouteBuilder UseApiRts<TClientConnectionInfo>(this IEndpointRouteBuilder app, string endpointRoute)
             where TClientConnectionInfo : ClientConnectionInfo
         {
-            app.MapHub<ApiRtsHub<TClientConnectionInfo>>(endpontRoute);
+            app.MapHub<ApiRtsHub<TClientConnectionInfo>>(endpointRoute);
 
             return app;
         }
