@@ -43,7 +43,7 @@ namespace Jalvavik.Api.Rts
                 }
                 else
                 {
-                    await Clients.Caller.SendAsync("errors", "Invalid token, failed to connect to SignalR hub!");
+                    await Clients.Caller.SendAsync(ApiRtsChannels.Errors, "Invalid token, failed to connect to SignalR hub!");
                     Context.Abort();
                 }
             }
